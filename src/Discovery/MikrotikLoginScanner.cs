@@ -197,7 +197,7 @@ public sealed partial class MikrotikLoginScanner
       // Which message is chosen depends on the outcomes: any rejected login wins; otherwise only
       // WrongDevice outcomes mean the routers answered but were other devices; with neither, the
       // API was never reached.
-      var rejected = log.Count(a => a.Outcome is MikrotikLoginOutcome.BadCredentials);
+      var rejected = log.Count(a => a.Outcome is MikrotikLoginOutcome.AuthenticationFailed);
       var summary = !log.Any(a => a.Outcome == MikrotikLoginOutcome.WrongDevice) || rejected != 0
          ? (rejected > 0
             ? $"None of the {candidates.Count} router(s) accepted the given credentials ({rejected} rejected login, details in Attempts)."

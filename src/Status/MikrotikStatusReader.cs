@@ -44,9 +44,9 @@ public sealed class MikrotikStatusReader
             api, "/ip/dhcp-client", cancellationToken, ("interface", leaseInterface!)).ConfigureAwait(false)).FirstOrDefault();
 
         MikrotikWanStatus wan = new(
-            Name: wanName!,
+            Interface: wanName!,
             Running: interfaces.TryGetValue(wanName!, out RouterOsRecord? wan2) && wan2.GetBool("running") == true,
-            State: wanLease?.Get("status"),
+            DhcpStatus: wanLease?.Get("status"),
             Address: wanLease?.Get("address"),
             Gateway: wanLease?.Get("gateway"));
 
@@ -65,7 +65,7 @@ public sealed class MikrotikStatusReader
         Dictionary<string, RouterOsRecord> interfaces,
         CancellationToken ct)
     {
-        // When the modem interface is absent, the status reports Present false and every radio and
+        // When the modem interface is absent, the status reports Detected false and every radio and
         // address field null instead of querying the modem.
         if (!interfaces.TryGetValue(name, out RouterOsRecord? lteInterface))
         {
@@ -105,12 +105,12 @@ public sealed class MikrotikStatusReader
         }
 
         return new MikrotikLteStatus(
-            Present: true,
-            Name: name,
+            Detected: true,
+            Interface: name,
             Running: lteInterface.GetBool("running") == true,
             Address: address,
             Gateway: gateway,
-            Registration: monitor?.Get("registration-status"),
+            RegistrationStatus: monitor?.Get("registration-status"),
             Operator: monitor?.Get("current-operator"),
             AccessTechnology: monitor?.Get("access-technology"),
             Rssi: ParseSignal(monitor?.Get("rssi")),
@@ -204,10 +204,10 @@ public sealed class MikrotikStatusReader
         string? currentPort = peer?.Get("current-endpoint-port");
 
         return new MikrotikVpnStatus(
-            Present: true,
-            Name: wgName,
+            Configured: true,
+            Interface: wgName,
             Running: interfaces.TryGetValue(wgName!, out RouterOsRecord? intf) ? intf.GetBool("running") == true : wg.GetBool("running") == true,
-            TunnelAddress: tunnelAddress,
+            Address: tunnelAddress,
             PublicKey: wg.Get("public-key"),
             Endpoint: endpointAddress is null ? null : endpointAddress + ":" + endpointPort,
             CurrentEndpoint: string.IsNullOrEmpty(currentAddress) ? null : currentAddress + ":" + currentPort,
