@@ -164,11 +164,7 @@ internal sealed class ProvisioningRun
         var hosts = _package.Wan.CheckHosts;
         foreach (var host in hosts)
         {
-            await EnsureRowAsync("/ip/route", "comment", RouterOsScripts.WanCheckRoutePrefix + host, new Props
-            {
-                { "dst-address", host + "/32" },
-                { "scope", "10" },
-            }, $"check route to {host}", cancellationToken, new Props { { "gateway", _result.WanGateway ?? wan } }).ConfigureAwait(false);
+            await EnsureRowAsync("/ip/route", "comment", RouterOsScripts.WanCheckRoutePrefix + host, new Props { { "dst-address", host + "/32" }, { "scope", "10" } }, $"check route to {host}", cancellationToken, new Props { { "gateway", _result.WanGateway ?? wan } }).ConfigureAwait(false);
             await EnsureRowAsync("/ip/route", "comment", RouterOsScripts.WanDefaultRoutePrefix + host, new Props
             {
                 { "dst-address", "0.0.0.0/0" },
@@ -243,25 +239,9 @@ internal sealed class ProvisioningRun
             await EnsureBridgePortAsync(port, cancellationToken).ConfigureAwait(false);
         }
 
-        if (shared)
-        {
-            await RemoveStaleAsync("/ip/address", "raltevex:lan", [], "LAN address", cancellationToken).ConfigureAwait(false);
-        }
-        else
-        {
-            await EnsureRowAsync("/ip/address", "comment", "raltevex:lan", new Props { { "address", lan.Address }, { "interface", lan.BridgeName } }, $"LAN address {lan.Address}", cancellationToken).ConfigureAwait(false);
-        }
-
         var session = _options.SessionRouterAddress;
-        if (string.IsNullOrEmpty(session))
-        {
-            await RemoveStaleAsync("/ip/address", "raltevex:session", [], "session address", cancellationToken).ConfigureAwait(false);
-        }
-        else
-        {
-            await EnsureRowAsync("/ip/address", "comment", "raltevex:session", new Props { { "address", session }, { "interface", lan.BridgeName } }, $"session address {session}", cancellationToken).ConfigureAwait(false);
-        }
-
+        await EnsureAddressAsync("raltevex:lan", shared ? null : lan.Address, lan.BridgeName, cancellationToken).ConfigureAwait(false);
+        await EnsureAddressAsync("raltevex:session", session, lan.BridgeName, cancellationToken).ConfigureAwait(false);
         _result.LanRouterAddress = shared ? (string.IsNullOrEmpty(session) ? _result.WanAddress : session)?.Split('/')[0] : _resolved.LanRouterIp;
 
         // The connection closes itself when the reply timeout fires, so a late reply cannot be
@@ -317,22 +297,30 @@ internal sealed class ProvisioningRun
 
         await RemoveStaleAsync("/ip/firewall/nat", "raltevex:nat-", outs, "stale masquerade", cancellationToken).ConfigureAwait(false);
 
+        // On a shared site network the WAN port is a bridge port, so packets come in on the bridge.
+        // The field is matched too: a rule left with the other one would never match, so it goes.
         const string filter = "/ip/firewall/filter";
-        if (_options.AllowManagementOverWan)
+        var wan = _package.Wan.Interface;
+        var field = _package.Lan.Mode == LanMode.SharedSiteNetwork ? "in-bridge-port" : "in-interface";
+        var allow = _options.AllowManagementOverWan;
+        foreach (var row in (await _writer.PrintAsync(filter, cancellationToken, ("comment", "raltevex:mgmt-wan")).ConfigureAwait(false)).Where(r => !r.IsDynamic && (allow || r.Get(field) != wan)))
         {
-            await RemoveStaleAsync(filter, "raltevex:mgmt-wan", [], "management drop on WAN", cancellationToken).ConfigureAwait(false);
+            await _writer.RemoveAsync(filter, row.Id, "old management drop", cancellationToken).ConfigureAwait(false);
+        }
+
+        if (allow)
+        {
             return null;
         }
 
-        // On a shared site network the WAN port is a bridge port, so packets come in on the bridge.
-        var wan = _package.Wan.Interface;
-        var id = await EnsureRowAsync(filter, "comment", "raltevex:mgmt-wan", new Props
+        var id = await _writer.EnsureAsync(filter, [("comment", "raltevex:mgmt-wan"), (field, wan)], new Props
         {
+            { "comment", "raltevex:mgmt-wan" },
             { "chain", "input" },
             { "protocol", "tcp" },
             { "dst-port", "22,8728,8729" },
             { "action", "drop" },
-            { _package.Lan.Mode == LanMode.SharedSiteNetwork ? "in-bridge-port" : "in-interface", wan },
+            { field, wan },
         }, $"management drop on {wan}", cancellationToken).ConfigureAwait(false);
         var first = (await _writer.PrintAsync(filter, cancellationToken, ("chain", "input")).ConfigureAwait(false)).FirstOrDefault(r => !r.IsDynamic);
         if (first is not null && first.Id != id)
@@ -366,15 +354,15 @@ internal sealed class ProvisioningRun
         const string menu = "/interface/wireguard";
         var name = vpn.InterfaceName;
         var generated = vpn.PrivateKey is null ? WireGuardKeys.GeneratePrivateKey() : null;
-        var before = _writer.Changes.Count;
         await EnsureRowAsync(menu, "name", name, new Props { { "comment", "raltevex:vpn" }, { "private-key", vpn.PrivateKey } },
             $"WireGuard interface {name}", cancellationToken, new Props { { "private-key", generated } }).ConfigureAwait(false);
-        var added = _writer.Changes.Skip(before).Any(c => c.Action == MikrotikChangeAction.Add);
-        var publicKey = _resolved.VpnPublicKey
-            ?? (added ? WireGuardKeys.GetPublicKey(generated!) : (await _writer.PrintAsync(menu, cancellationToken, ("name", name)).ConfigureAwait(false)).FirstOrDefault(r => !r.IsDynamic)?.Get("public-key"))
-            ?? throw new MikrotikException(_client.Host, $"The WireGuard interface {name} shows no public key.");
 
-        await EnsureRowAsync("/ip/address", "comment", "raltevex:vpn", new Props { { "address", vpn.Address }, { "interface", name } }, $"VPN address {vpn.Address}", cancellationToken).ConfigureAwait(false);
+        // The row holds the key the router uses; only a dry run's new interface has none yet.
+        var publicKey = _resolved.VpnPublicKey
+            ?? (await _writer.PrintAsync(menu, cancellationToken, ("name", name)).ConfigureAwait(false)).FirstOrDefault(r => !r.IsDynamic)?.Get("public-key")
+            ?? WireGuardKeys.GetPublicKey(generated!);
+
+        await EnsureAddressAsync("raltevex:vpn", vpn.Address, name, cancellationToken).ConfigureAwait(false);
         await EnsureRowAsync("/interface/wireguard/peers", "comment", RouterOsScripts.VpnPeerComment, new Props
         {
             { "interface", name },
@@ -397,6 +385,12 @@ internal sealed class ProvisioningRun
         _result.VpnHubPeer = new WireGuardHubPeer(device.Identity ?? _client.Host, publicKey, vpn.PresharedKey ?? string.Empty, _resolved.VpnHubAllowedIps);
         return null;
     }
+
+    /// <summary>An address row of ours: ensured when an address is given, else removed.</summary>
+    private Task EnsureAddressAsync(string comment, string? address, string iface, CancellationToken cancellationToken) =>
+        string.IsNullOrEmpty(address)
+            ? RemoveStaleAsync("/ip/address", comment, [], "address", cancellationToken)
+            : EnsureRowAsync("/ip/address", "comment", comment, new Props { { "address", address }, { "interface", iface } }, $"address {address} on {iface}", cancellationToken);
 
     private Task<string> EnsureBridgePortAsync(string port, CancellationToken cancellationToken) =>
         EnsureRowAsync("/interface/bridge/port", "interface", port, new Props { { "bridge", _package.Lan.BridgeName } }, $"port {port} on bridge {_package.Lan.BridgeName}", cancellationToken);
