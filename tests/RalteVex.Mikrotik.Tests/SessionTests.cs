@@ -46,8 +46,8 @@ public class SessionTests
         await Assert.ThrowsAsync<TimeoutException>(() => client.PrintAsync("/ip/route"));
         Assert.False(client.IsConnected);
 
-        using var cancelled = new CancellationTokenSource(TimeSpan.FromMilliseconds(100));
         await using var other = await TestRouter.ConnectAsync(standIn);
+        using var cancelled = new CancellationTokenSource(TimeSpan.FromMilliseconds(100));
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => other.ExecuteAsync(new RouterOsCommand("/ip/route/print"), cancelled.Token));
         Assert.False(other.IsConnected);
     }
