@@ -20,12 +20,7 @@ public sealed class MikrotikCommandException : MikrotikException
 {
     public MikrotikCommandException(string host, string command, string routerMessage)
         : base(host, $"{host}: {command} failed: {routerMessage}")
-    {
-        Command = command;
-        RouterMessage = routerMessage;
-    }
-
-    public string Command { get; }
+        => RouterMessage = routerMessage;
 
     public string RouterMessage { get; }
 }

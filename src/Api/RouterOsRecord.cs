@@ -23,8 +23,6 @@ public sealed class RouterOsRecord
         }
     }
 
-    public IReadOnlyDictionary<string, string> Values => _values;
-
     /// <summary>The row's <c>.id</c>; empty when the reply carried none.</summary>
     public string Id => Get(".id") ?? string.Empty;
 
@@ -43,6 +41,4 @@ public sealed class RouterOsRecord
         long.TryParse(Get(name), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value) ? value : null;
 
     public TimeSpan? GetDuration(string name) => RouterOsValues.ParseDuration(Get(name));
-
-    public override string ToString() => string.Join(" ", _values.Select(kv => kv.Key + "=" + kv.Value));
 }
