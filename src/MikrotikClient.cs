@@ -82,8 +82,6 @@ public sealed class MikrotikClient : IMikrotikClient
     public Task<RouterOsResponse> ExecuteAsync(RouterOsCommand command, CancellationToken cancellationToken = default)
         => Api.ExecuteAsync(command, cancellationToken);
 
-    public override string ToString() => $"{Username}@{Host} ({Device?.Identity ?? "?"})";
-
     public void Dispose() => Api.Dispose();
 
     public ValueTask DisposeAsync() => Api.DisposeAsync();
