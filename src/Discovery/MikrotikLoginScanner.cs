@@ -182,7 +182,12 @@ public sealed partial class MikrotikLoginScanner
       // while it is being drained.
       foreach (var loser in losers) await loser.DisposeAsync().ConfigureAwait(false);
 
-      // a parent-token cancel is not a "not found", it stays an OperationCanceledException
+      // a parent-token cancel is not a "not found", it stays an OperationCanceledException; a
+      // session that won before the cancel is closed, since nobody receives it
+      if (cancellationToken.IsCancellationRequested && winner.Task.IsCompletedSuccessfully)
+      {
+         await winner.Task.Result.Client.DisposeAsync().ConfigureAwait(false);
+      }
       cancellationToken.ThrowIfCancellationRequested();
 
       var log = attempts.ToArray();
