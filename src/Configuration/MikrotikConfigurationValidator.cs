@@ -55,7 +55,7 @@ public static class MikrotikConfigurationValidator
         string? tunnelIp = Ipv4Prefix.TryParse(package.Vpn.Address, out var tunnel, out _) ? tunnel.ToString() : null;
         // Keys are only validated with a hub endpoint, so an unchecked one must not reach GetPublicKey.
         string? publicKey = IsKey(package.Vpn.PrivateKey) ? WireGuardKeys.GetPublicKey(package.Vpn.PrivateKey!) : null;
-        return new ResolvedPackage(lanIp.ToString(), ports, tunnelIp, tunnelIp is null ? [] : [tunnelIp + "/32"], publicKey);
+        return new ResolvedPackage(lanIp.ToString(), ports, tunnelIp is null ? [] : [tunnelIp + "/32"], publicKey);
     }
 
     private static bool IsKey(string? key) => key is not null && WireGuardKeys.IsValidKey(key);

@@ -8,6 +8,5 @@ namespace RalteVex.Mikrotik.Configuration;
 internal sealed record ResolvedPackage(
     string LanRouterIp,
     IReadOnlyList<string> BridgePorts,
-    string? VpnTunnelIp,
     IReadOnlyList<string> VpnHubAllowedIps,
     string? VpnPublicKey);
