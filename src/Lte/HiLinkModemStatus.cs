@@ -21,5 +21,5 @@ public sealed record HiLinkModemStatus(
     string? Apn)
 {
     /// <summary>True when the modem reports an active data session (ConnectionStatus 901).</summary>
-    public bool Connected => ConnectionStatus == 901;
+    public bool Connected => ConnectionStatus == HiLinkModem.StatusConnected;
 }
