@@ -95,7 +95,7 @@ public sealed class HiLinkModem : IHiLinkModem, IDisposable
         // Only the monitoring status must answer; each of the other reads gives null on a
         // HiLinkException.
         var status = await GetAsync("api/monitoring/status", cancellationToken).ConfigureAwait(false);
-        var plmn = await TryGetAsync("api/device/basic_information", cancellationToken).ConfigureAwait(false);
+        var basicInformation = await TryGetAsync("api/device/basic_information", cancellationToken).ConfigureAwait(false);
         var network = await TryGetAsync("api/net/current-plmn", cancellationToken).ConfigureAwait(false);
         var signal = await TryGetAsync("api/device/signal", cancellationToken).ConfigureAwait(false);
         var sim = await TryGetAsync("api/pin/status", cancellationToken).ConfigureAwait(false);
@@ -105,7 +105,7 @@ public sealed class HiLinkModem : IHiLinkModem, IDisposable
         var connection = Int(status, "ConnectionStatus");
         var current = profiles?.Current;
         // Element names are case-sensitive, so both spellings are tried.
-        var device = Text(plmn, "devicename") ?? Text(plmn, "DeviceName");
+        var device = Text(basicInformation, "devicename") ?? Text(basicInformation, "DeviceName");
         return new HiLinkModemStatus(
             device,
             connection,

@@ -21,24 +21,24 @@ public static class MikrotikPorts
     public static async Task<IReadOnlyList<MikrotikPortStatus>> ReadAsync(
         IMikrotikClient client, CancellationToken cancellationToken = default)
     {
-        IReadOnlyList<RouterOsRecord> ifaces = await client.PrintAsync("/interface").ConfigureAwait(false);
-        List<RouterOsRecord> interfaces = ifaces
+        IReadOnlyList<RouterOsRecord> rows = await client.PrintAsync("/interface").ConfigureAwait(false);
+        List<RouterOsRecord> interfaces = rows
             .Where(r => r.Get("type") == "ether" && !string.IsNullOrEmpty(r.Get("name"))).ToList();
 
         // port → bridge
-        ifaces = await TryPrintAsync(client, "/interface/bridge/port").ConfigureAwait(false);
+        rows = await TryPrintAsync(client, "/interface/bridge/port").ConfigureAwait(false);
         // If a port is listed under more than one bridge entry, only the first entry's bridge is
         // kept.
-        Dictionary<string, string> bridgePorts = ifaces
+        Dictionary<string, string> bridgePorts = rows
             .Where(r => r.Get("interface") is not null)
             .GroupBy(r => r.Get("interface"))
             .ToDictionary(g => g.Key, g => g.First().Get("bridge"));
 
         // bridge host table: keep forwarded (non-local) entries only, grouped by port
-        ifaces = await TryPrintAsync(client, "/interface/bridge/host").ConfigureAwait(false);
+        rows = await TryPrintAsync(client, "/interface/bridge/host").ConfigureAwait(false);
         // Local entries are the router's own addresses on the bridge and are dropped; each MAC is
         // upper-cased so it matches the keys built by ReadAddressesAsync.
-        Dictionary<string, List<string>> hosts = ifaces
+        Dictionary<string, List<string>> hosts = rows
             .Where(r => !IsTrue(r.Get("local")) && r.Get("mac-address") is not null && r.Get("on-interface") is not null)
             .GroupBy(r => r.Get("on-interface"))
             .ToDictionary(g => g.Key, g => g.Select(r => r.Get("mac-address")!.ToUpperInvariant()).Distinct().ToList());

@@ -45,7 +45,7 @@ public sealed class MikrotikStatusReader
 
         MikrotikWanStatus wan = new(
             Interface: wanName!,
-            Running: interfaces.TryGetValue(wanName!, out RouterOsRecord? wan2) && wan2.GetBool("running") == true,
+            Running: interfaces.TryGetValue(wanName!, out RouterOsRecord? wanInterface) && wanInterface.GetBool("running") == true,
             DhcpStatus: wanLease?.Get("status"),
             Address: wanLease?.Get("address"),
             Gateway: wanLease?.Get("gateway"));
