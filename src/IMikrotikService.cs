@@ -1,3 +1,6 @@
+using RalteVex.Mikrotik.Configuration;
+using RalteVex.Mikrotik.Discovery;
+using RalteVex.Mikrotik.Provisioning;
 using RalteVex.Mikrotik.Status;
 
 namespace RalteVex.Mikrotik;
@@ -7,8 +10,8 @@ public interface IMikrotikService
     /// <summary>
     /// Finds routers on the local network through neighbor discovery; null options use defaults.
     /// </summary>
-    Task<IReadOnlyList<RalteVex.Mikrotik.Discovery.MikrotikNeighbor>> DiscoverAsync(
-        RalteVex.Mikrotik.Discovery.MndpDiscoveryOptions? options = null,
+    Task<IReadOnlyList<MikrotikNeighbor>> DiscoverAsync(
+        MndpDiscoveryOptions? options = null,
         CancellationToken cancellationToken = default);
 
     Task<IMikrotikClient> ConnectAsync(
@@ -18,18 +21,18 @@ public interface IMikrotikService
     /// <summary>
     /// Combines discovery with login attempts against the routers found.
     /// </summary>
-    Task<RalteVex.Mikrotik.Discovery.MikrotikLoginScanResult> FindAndLoginAsync(
-        RalteVex.Mikrotik.Discovery.MikrotikLoginScanOptions options,
-        RalteVex.Mikrotik.Discovery.MndpDiscoveryOptions? discovery = null,
+    Task<MikrotikLoginScanResult> FindAndLoginAsync(
+        MikrotikLoginScanOptions options,
+        MndpDiscoveryOptions? discovery = null,
         CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Applies a configuration package through an existing session; null options use defaults.
     /// </summary>
-    Task<RalteVex.Mikrotik.Provisioning.MikrotikProvisioningResult> ApplyConfigurationAsync(
+    Task<MikrotikProvisioningResult> ApplyConfigurationAsync(
         IMikrotikClient client,
-        RalteVex.Mikrotik.Configuration.MikrotikConfigurationPackage package,
-        RalteVex.Mikrotik.Provisioning.MikrotikProvisioningOptions? options = null,
+        MikrotikConfigurationPackage package,
+        MikrotikProvisioningOptions? options = null,
         CancellationToken cancellationToken = default);
 
     /// <summary>
@@ -38,7 +41,7 @@ public interface IMikrotikService
     /// </summary>
     Task<MikrotikStatus> GetStatusAsync(
         IMikrotikClient client,
-        RalteVex.Mikrotik.Configuration.MikrotikConfigurationPackage? package = null,
+        MikrotikConfigurationPackage? package = null,
         CancellationToken cancellationToken = default);
 
     Task<IReadOnlyList<MikrotikPortStatus>> GetPortsAsync(

@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace RalteVex.Mikrotik.Lte;
 
@@ -58,7 +59,7 @@ public sealed class HiLinkModem : IHiLinkModem, IDisposable
         ILogger? logger = null)
     {
         _options = options ?? new HiLinkModemOptions();
-        _logger = logger ?? Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance;
+        _logger = logger ?? NullLogger.Instance;
 
         // IPv6 literals go into a URI host in brackets, an IPv4 address and a hostname stay as they are.
         var host = IPAddress.TryParse(address, out var ip) && ip.AddressFamily == AddressFamily.InterNetworkV6

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using RalteVex.Mikrotik.WireGuard;
 
 namespace RalteVex.Mikrotik.Provisioning;
 
@@ -144,7 +145,7 @@ public sealed class MikrotikProvisioningResult
     /// <summary>
     /// The Hub peer that is (or, in a dry run, would be) registered for this router.
     /// </summary>
-    public WireGuard.WireGuardHubPeer VpnHubPeer { get; internal set; }
+    public WireGuardHubPeer VpnHubPeer { get; internal set; }
 
     /// <summary>
     /// LAN address the router stays reachable on.

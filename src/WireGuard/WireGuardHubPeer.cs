@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text;
 
 namespace RalteVex.Mikrotik.WireGuard;
 
@@ -12,7 +13,7 @@ public sealed record WireGuardHubPeer(string Name, string PublicKey, string Pres
     /// <summary>One <c>[Peer]</c> section for a wg-quick config on the hub.</summary>
     public string ToWgQuickSection()
     {
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         sb.Append("[Peer]\n");
         sb.Append("# ").Append(Name).Append('\n');
         sb.Append("PublicKey = ").Append(PublicKey).Append('\n');
